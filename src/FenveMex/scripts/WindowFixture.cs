@@ -1,0 +1,8 @@
+using Godot;
+
+public enum WindowInputMode
+{
+    Disabled,
+    Seeking,
+    Inspecting
+}
