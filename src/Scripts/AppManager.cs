@@ -54,15 +54,15 @@ public partial class AppManager : Node
     /// </summary>
     /// <param name="process">Loop Process with param: 0-1.</param>
     /// <param name="finished">Transition finished.</param>
-    public static void StartTransition(Action<float> process, Action finished, CancellationToken? cancelTransition = null, float speed = 1f)
+    public static void StartTransition(Action<float> process, Action finished, CancellationToken? cancelTransition = null, float duration = 1f)
     {
         if (cancelTransition is not null)
-            StartTransitionAsync(process, finished, cancelTransition.Value, speed);
+            StartTransitionAsync(process, finished, cancelTransition.Value, duration);
         else
-            StartTransitionAsync(process, finished, speed);
+            StartTransitionAsync(process, finished, duration);
     }
 
-    public static async Task StartTransitionAsync(Action<float> process, Action finished, CancellationToken cancelTransition, float speed)
+    public static async Task StartTransitionAsync(Action<float> process, Action finished, CancellationToken cancelTransition, float duration)
     {
         MainLoop loop = Engine.GetMainLoop();
         double animTime = 0;
@@ -73,14 +73,14 @@ public partial class AppManager : Node
                 return;
 
             process.Invoke((float)animTime);
-            animTime += _Instance.GetProcessDeltaTime() * speed;
+            animTime += _Instance.GetProcessDeltaTime() / duration;
             await loop.ToSignal(loop, SceneTree.SignalName.ProcessFrame);
         }
 
         process.Invoke(1);
         finished.Invoke();
     }
-    public static async Task StartTransitionAsync(Action<float> process, Action finished, float speed)
+    public static async Task StartTransitionAsync(Action<float> process, Action finished, float duration)
     {
         MainLoop loop = Engine.GetMainLoop();
         double animTime = 0;
@@ -88,7 +88,7 @@ public partial class AppManager : Node
         while (animTime <= 1)
         {
             process.Invoke((float)animTime);
-            animTime += _Instance.GetProcessDeltaTime() * speed;
+            animTime += _Instance.GetProcessDeltaTime() / duration;
             await loop.ToSignal(loop, SceneTree.SignalName.ProcessFrame);
         }
 

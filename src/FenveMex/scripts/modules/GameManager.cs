@@ -39,7 +39,7 @@ public partial class GameManager : Node
 
     public override void _Ready()
     {
-        AppManager.Register(this);
+        AppManager.Register<GameManager>(this);
         AppManager.DontDestroyOnLoad(this);
         
     }

@@ -40,7 +40,7 @@ public partial class InputHandler : Node
 
     public override void _EnterTree()
     {        
-        AppManager.Register(this);
+        AppManager.Register<InputHandler>(this);
     }
 
     public override void _Ready()
