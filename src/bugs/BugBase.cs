@@ -71,7 +71,9 @@ public partial class BugBase : Node3D
 		if (maxSearch <= 0)
 			return Array.Empty<Vector3>();
 
-		var direction = Quaternion.FromEuler(Vector3.Up * Mathf.Lerp(Random.Shared.NextSingle(), 0, 360)).Normalized() * Vector3.Forward * _seekDistance;
+		var toBias = new Vector3(_biasPosition.X - origin.X, 0, _biasPosition.Z - origin.Z);
+		var angle = toBias.IsZeroApprox() ? Random.Shared.NextSingle() * Mathf.Tau : Vector3.Forward.SignedAngleTo(toBias, Vector3.Up) + Mathf.DegToRad(Mathf.Lerp(-searchAngle, searchAngle, Random.Shared.NextSingle()));
+		var direction = Quaternion.FromEuler(Vector3.Up * angle).Normalized() * Vector3.Forward * _seekDistance;
 		var targetPoint = _navController.GetPoint(origin + direction + Vector3.Up * 3, Vector3.Down * 4);
 
 		if (targetPoint == null)
