@@ -85,16 +85,16 @@ public static class Scenes
         return With(bug, rotationHelper, visuals);
     }
 
-    /// <summary>The ground: a flat square of 24 units a side under the whole map.</summary>
+    /// <summary>The ground: a flat square of 38 units a side, under all but the edges of the map.</summary>
     static NavController Nav()
     {
-        var region = new NavigationRegion3D { NavigationMesh = new NavigationMesh(), Position = new(0, Ground, 0), Scale = new(12, 1, 12) };
+        var region = new NavigationRegion3D { NavigationMesh = new NavigationMesh(), Position = new(0, Ground, 0), Scale = new(19, 1, 19) };
         return With(new NavController { NavigationRegion3D = region }, region);
     }
 
     static CameraController Camera() => new() { OffsetY = 6, RotationDegrees = new(-90, 0, 0) };
 
-    static MapBounds Bounds() => new() { MaxMapSize = 24 };
+    static MapBounds Bounds() => new() { MaxMapSize = 48 };
 
     static T With<T>(T node, params Node[] children) where T : Node
     {

@@ -46,3 +46,29 @@ public static class Game
         return tree;
     }
 }
+
+public static class Player
+{
+    /// <summary>Moves the mouse so that the camera stands over the point.</summary>
+    public static void MoveOver(this SceneTree tree, Vector3 point)
+    {
+        var relative = MapBounds.RealToRelative(new Vector2(point.X, point.Z)) - AppManager.GetModule<InputHandler>().RelativePosition;
+        tree.Play(FormattableString.Invariant($"move {relative.X * 1920} {-relative.Y * 1080}"));
+    }
+
+    /// <summary>What the game prints while the commands run.</summary>
+    public static string Printed(this SceneTree tree, params string[] lines)
+    {
+        var (printed, console) = (new System.IO.StringWriter(), Console.Out);
+        Console.SetOut(printed);
+        try
+        {
+            tree.Play(lines);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return printed.ToString();
+    }
+}
