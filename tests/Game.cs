@@ -57,13 +57,13 @@ public static class Player
     }
 
     /// <summary>What the game prints while the commands run.</summary>
-    public static string Printed(this SceneTree tree, params string[] lines)
+    public static string Printed(Action play)
     {
         var (printed, console) = (new System.IO.StringWriter(), Console.Out);
         Console.SetOut(printed);
         try
         {
-            tree.Play(lines);
+            play();
         }
         finally
         {

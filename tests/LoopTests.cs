@@ -25,7 +25,7 @@ public class LoopTests
         Assert.Contains(bugs, bug => (bug.GlobalPosition - start[Array.IndexOf(bugs, bug)]).Length() > 0.3f);
 
         tree.MoveOver(new Vector3(-8, 0, 7));
-        Assert.Contains("No bug found", tree.Printed("press", "wait 1.6", "space", "wait 1"));
+        Assert.Contains("No bug found", Player.Printed(() => tree.Play("press", "wait 1.6", "space", "wait 1")));
         Assert.Null(GameManager.CurrentBug);
         Assert.All(bugs, bug => Assert.False(bug.Freed));
 
@@ -93,7 +93,7 @@ public class LoopTests
         Assert.Empty(Bugs(tree));
 
         tree.MoveOver(new Vector3(30, 0, 0));
-        Assert.Contains("No flower found", tree.Printed("press", "wait 1.6", "space", "wait 0.5"));
+        Assert.Contains("No flower found", Player.Printed(() => tree.Play("press", "wait 1.6", "space", "wait 0.5")));
         Assert.Single(GameManager._flowers);
 
         tree.Play("release", "wait 1.6");
