@@ -24,7 +24,7 @@ public class LoopTests
         tree.Play("wait 1");
         Assert.Contains(bugs, bug => (bug.GlobalPosition - start[Array.IndexOf(bugs, bug)]).Length() > 0.3f);
 
-        tree.MoveOver(new Vector3(-8, 0, 7));
+        tree.MoveOver(new Vector3(-18, 0, 15));
         Assert.Contains("No bug found", Player.Printed(() => tree.Play("press", "wait 1.6", "space", "wait 1")));
         Assert.Null(GameManager.CurrentBug);
         Assert.All(bugs, bug => Assert.False(bug.Freed));
