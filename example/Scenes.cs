@@ -23,7 +23,7 @@ public static class Scenes
             var flowerId = id;
             ResourceLoader.Scenes[$"res://flowers/Flower{id + 1}.tscn"] = new(() => new FlowerBasic { _flowerId = flowerId });
         }
-        foreach (var type in new[] { BugData.BugType.Kellerassel, BugData.BugType.Maikaefer, BugData.BugType.Marienkaefer })
+        foreach (var type in System.Enum.GetValues<BugData.BugType>())
             ResourceLoader.Scenes[$"res://bugs/Bug{(int)type + 1}.tscn"] = new(() => Bug(type));
 
         tree.Root.AddChild(new AppManager());
