@@ -41,7 +41,7 @@ public record struct Vector2I(int X, int Y)
 
 public record struct Vector3(float X, float Y, float Z)
 {
-    public static readonly Vector3 Zero = default, One = new(1, 1, 1), Up = new(0, 1, 0), Down = new(0, -1, 0), Forward = new(0, 0, -1);
+    public static readonly Vector3 One = new(1, 1, 1), Up = new(0, 1, 0), Down = new(0, -1, 0), Forward = new(0, 0, -1);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3 operator -(Vector3 a) => new(-a.X, -a.Y, -a.Z);

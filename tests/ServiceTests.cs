@@ -172,7 +172,7 @@ public class ServiceTests
     public void VectorUtilsLerpsAndTurnsDirectionsIntoRotations()
     {
         Assert.Equal(new Vector2(2, 3), VectorUtils.Lerp(new Vector2(0, 1), new Vector2(4, 5), 0.5f));
-        Assert.Equal(new Vector3(1, 2, 3), VectorUtils.Lerp(Vector3.Zero, new Vector3(2, 4, 6), 0.5f));
+        Assert.Equal(new Vector3(1, 2, 3), VectorUtils.Lerp(new Vector3(0, 0, 0), new Vector3(2, 4, 6), 0.5f));
         var direction = new Vector3(1, 1, 0).Normalized();
         AssertClose(direction, VectorUtils.DirectionToQuaternion(direction) * Vector3.Up);
         foreach (var (forward, up) in new[] { (new Vector3(1, 0, 0), Vector3.Up), (Vector3.Forward, Vector3.Up), (Vector3.Forward, Vector3.Down), (-Vector3.Forward, Vector3.Down) })
