@@ -235,8 +235,8 @@ public class Window : Node
 
 public class Camera3D : Node3D
 {
-    /// <summary>The vertical field of view in degrees; the game's window is square.</summary>
-    public float Fov { get; set; } = 75;
+    /// <summary>Godot's default vertical field of view in degrees; the game's window is square.</summary>
+    const float Fov = 75;
 
     public bool IsPositionInFrustum(Vector3 worldPoint)
     {
