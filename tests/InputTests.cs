@@ -47,7 +47,8 @@ public class InputTests
         Assert.Equal(new Vector2(0.6f, 0.6f), Handler.RelativePosition);
         Assert.Equal(new Vector2I(1002, 282), tree.Root.Position);
         var camera = tree.Find<CameraController>().GlobalPosition;
-        Assert.Equal(new Vector3(4.8f, 6, -4.8f), camera with { X = MathF.Round(camera.X, 3), Z = MathF.Round(camera.Z, 3) });
+        // 40 pixels of the screen a unit of the map, across and up
+        Assert.Equal(new Vector3(4.8f, 6, -2.7f), camera with { X = MathF.Round(camera.X, 3), Z = MathF.Round(camera.Z, 3) });
 
         tree.Play("press", "wait 1.6");
         Assert.Equal((WindowInputMode.Inspecting, new Vector2I(600, 600), new Vector2I(660, 240)), (Handler.CurrentInputMode, tree.Root.Size, tree.Root.Position));

@@ -60,7 +60,7 @@ public class LoopTests
         var goal = race._flowerSpawn.Subtree().OfType<FlowerBasic>().Single();
         Assert.Equal((GameManager.CurrentFlower, race._flowerSpawn.GlobalPosition), (goal._flowerId, goal.GlobalPosition));
         tree.Play("wait 1.6");
-        Assert.Equal((new Vector2I(690, 458), 0f), (tree.Root.Position, GameManager._colorRect.Color.A));
+        Assert.Equal((new Vector2I(690, 510), 0f), (tree.Root.Position, GameManager._colorRect.Color.A));
 
         tree.RunUntil(() => GameManager.SceneSetupComplete, 4);
         var bugs = race._bugsParent.Subtree().OfType<BugBase>().ToArray();

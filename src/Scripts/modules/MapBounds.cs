@@ -15,7 +15,7 @@ public partial class MapBounds : Node3D
 
     private void CalculateBounds()
     {
-        int aspect = _windowProvider._screenSize.X / _windowProvider._screenSize.Y;
+        float aspect = (float)_windowProvider._screenSize.Y / _windowProvider._screenSize.X;
         float w = MaxMapSize * aspect;
         MapSize = new Vector2(MaxMapSize, -w);
         MapOffset = MapSize * Vector2.One * -0.5f;
