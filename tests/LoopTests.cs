@@ -141,7 +141,7 @@ public class LoopTests
         var tree = Game.InCollect();
         var bug = Bugs(tree)[0];
         bug.Active = false;
-        var origin = bug.GlobalPosition;
+        var origin = bug.GlobalPosition + new Vector3(3, 0, 0);
         bug._biasPosition = origin + new Vector3(0, 5, -10);
         for (var i = 0; i < 30; i++)
         {
@@ -160,6 +160,8 @@ public class LoopTests
         Assert.All(raw.Zip(raw.Skip(1)), step => Assert.InRange((step.Second - step.First).Length(), 0.5f, 1.001f));
         bug._distanceMaxError = 1.1f;
         Assert.Empty(bug.GetPath(origin));
+        Assert.Contains("No path found", Player.Printed(bug.Activate));
+        Assert.False(bug.Active);
     }
 
     [Fact]

@@ -54,11 +54,11 @@ public partial class BugBase : Node3D
 	{
 		_navController = AppManager.GetModule<NavController>();
 		CurrentPath = GetPath(GlobalPosition);
-		NextPath = GetPath(CurrentPath[^1]);
+		NextPath = CurrentPath.Length == 0 ? CurrentPath : GetPath(CurrentPath[^1]);
 		if (CurrentPath.Length == 0 || NextPath.Length == 0)
 			GD.Print("No path found");
 
-		Active = true;
+		Active = CurrentPath.Length > 0 && NextPath.Length > 0;
 	}
 
 	public BugData GetBugData()
@@ -81,7 +81,7 @@ public partial class BugBase : Node3D
 			return GetPath(origin, searchAngle, maxSearch - 1);
 		}
 
-		var path = _navController.GetPath(GlobalPosition, targetPoint.Value);
+		var path = _navController.GetPath(origin, targetPoint.Value);
 		if (_distanceMaxError <= 0)
 			return path;
 
