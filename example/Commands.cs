@@ -13,11 +13,12 @@ public static class Commands
     {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         float Number(int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
+        bool Numbers(int count) => words.Length > count && words.Skip(1).Take(count).All(word => float.TryParse(word, CultureInfo.InvariantCulture, out _));
         switch (words.FirstOrDefault())
         {
-            case "wait":
+            case "wait" when Numbers(1):
                 return Number(1);
-            case "move":
+            case "move" when Numbers(2):
                 tree.Root.PushInput(new InputEventMouseMotion { Relative = new(Number(1), Number(2)) });
                 break;
             case "press" or "release":

@@ -71,6 +71,8 @@ public class InputTests
         Assert.Equal(new Vector2I(1620, 780), tree.Root.Position);
         tree.Play("move -9000 -9000");
         Assert.Equal(new Vector2I(0, 0), tree.Root.Position);
+        Assert.Contains(Commands.Help, Player.Printed(() => tree.Play("move 5", "wait x")));
+        Assert.Equal(new Vector2I(0, 0), tree.Root.Position);
 
         var before = Handler.RelativePosition;
         tree.Play("press", "move 192 0");
