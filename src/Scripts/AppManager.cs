@@ -34,7 +34,7 @@ public partial class AppManager : Node
             return;
         }
         //Assign Static Reference
-        instance = (AppManager)this;
+        instance = this;
         GD.Print("APP MANAGER INIT");
     }
     public override async void _Ready()

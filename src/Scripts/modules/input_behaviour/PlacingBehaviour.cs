@@ -49,7 +49,7 @@ public partial class PlacingBehaviour : InputBehaviourBase
         Vector2I startPos = _windowProvider.Position;
         AppManager.StartTransition((a) => {
             float t = Easing.EaseInOutCubic(a);
-            Vector2I endPos = (Vector2I)_windowProvider.NormalizedToAbsolute(_inputHandler.RelativePosition);
+            Vector2I endPos = _windowProvider.NormalizedToAbsolute(_inputHandler.RelativePosition);
             _windowProvider.SetPositionAbsolute((Vector2I)VectorUtils.Lerp(startPos, endPos, t));
             _windowProvider.SetSize((int)Mathf.Lerp(600, 300, t));
         }, () =>  {
@@ -83,7 +83,7 @@ public partial class PlacingBehaviour : InputBehaviourBase
         await AppManager.StartTransitionAsync((a) => {
             float t = Easing.EaseInOutCubic(a);
             gameManager.SetFade(Easing.EaseInOutSine(a));
-            Vector2I endPos = (Vector2I)_windowProvider.NormalizedToAbsolute(_inputHandler.RelativePosition);
+            Vector2I endPos = _windowProvider.NormalizedToAbsolute(_inputHandler.RelativePosition);
             _windowProvider.SetPositionAbsolute((Vector2I)VectorUtils.Lerp(startPos, endPos, t));
             _windowProvider.SetSize((int)Mathf.Lerp(600, 300, t));
         }, () =>  {

@@ -51,7 +51,7 @@ public partial class RacingBehaviour : InputBehaviourBase
         Vector2I startPos = _windowProvider.Position;
         AppManager.StartTransition((a) => {
             float t = Easing.EaseInOutCubic(a);
-            Vector2I endPos = (Vector2I)_windowProvider.NormalizedToAbsolute(_inputHandler.RelativePosition);
+            Vector2I endPos = _windowProvider.NormalizedToAbsolute(_inputHandler.RelativePosition);
             _windowProvider.SetPositionAbsolute((Vector2I)VectorUtils.Lerp(startPos, endPos, t));
             _windowProvider.SetSize((int)Mathf.Lerp(600, 300, t));
         }, () =>  {
@@ -80,7 +80,7 @@ public partial class RacingBehaviour : InputBehaviourBase
         AppManager.StartTransition((a) => {
             float t = Easing.EaseInOutCubic(a);
             gameManager.SetFade(Easing.EaseInOutSine(a));
-            Vector2I endPos = (Vector2I)_windowProvider.NormalizedToAbsolute(_inputHandler.RelativePosition);
+            Vector2I endPos = _windowProvider.NormalizedToAbsolute(_inputHandler.RelativePosition);
             _windowProvider.SetPositionAbsolute((Vector2I)VectorUtils.Lerp(startPos, endPos, t));
             _windowProvider.SetSize((int)Mathf.Lerp(600, 300, t));
         }, () =>  {

@@ -30,7 +30,7 @@ public partial class CollectingBehaviour : InputBehaviourBase
         DisablePosition = true;
         int startScreenSize = _windowProvider.Size;
         Vector2I startPos = _windowProvider.Position;
-        Vector2 endPos = (Vector2)(_windowProvider._screenSize / 2) - Vector2.One * startScreenSize/2;
+        Vector2 endPos = _windowProvider._screenSize / 2 - Vector2.One * startScreenSize/2;
         AppManager.StartTransition(a =>
         {
             float t = Easing.EaseInOutCubic(a);
