@@ -107,9 +107,7 @@ public partial class MapController : Node3D
 
     public Vector3? GetSelectedFlower()
     {
-        Vector3? point = _navController.GetPoint(_camera.GlobalPosition, Vector3.Down * 20);
-
-        return point;
+        return _navController.GetPoint(_camera.GlobalPosition, Vector3.Down * 20);
     }
 
     public async Task SelectBug(BugBase currentBug)

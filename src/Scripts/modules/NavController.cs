@@ -125,9 +125,7 @@ public partial class NavController : Node3D
             return null;
         }
 
-        var navPoint = NavigationServer3D.MapGetClosestPoint(_mapRid, point.Value);
-
-        return navPoint;
+        return NavigationServer3D.MapGetClosestPoint(_mapRid, point.Value);
     }
 
     public Vector3[] GetPath(Vector3 A, Vector3 B)
@@ -137,8 +135,6 @@ public partial class NavController : Node3D
             return new Vector3[] { };
         }
 
-        var path = NavigationServer3D.MapGetPath(_mapRid, A, B, true);
-
-        return path;
+        return NavigationServer3D.MapGetPath(_mapRid, A, B, true);
     }
 }

@@ -134,7 +134,6 @@ public partial class RaceController : Node3D
     AppManager.RemoveScene("res://Race.tscn");
     AppManager.StartTransition(a =>
     {
-      var t = Easing.EaseInOutCubic(a);
       _gameManager.SetFade(Easing.EaseInOutSine(1-a));
     }, () => { }, duration: 1.5f);
   }

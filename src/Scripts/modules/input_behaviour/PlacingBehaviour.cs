@@ -98,7 +98,6 @@ public partial class PlacingBehaviour : InputBehaviourBase
 
         AppManager.RemoveScene("res://Place.tscn");
         AppManager.StartTransition((a) => {
-            float t = Easing.EaseInOutCubic(a);
             gameManager.SetFade(Easing.EaseInOutSine(1-a));
         }, () =>  {
         }, duration: 1.5f);

@@ -56,9 +56,7 @@ public partial class StartupBehaviour : InputBehaviourBase
 
         await AppManager.AddSceneAsync("res://Collect.tscn");
 
-        GameManager gameManager = AppManager.GetModule<GameManager>();
-
-        while (!gameManager.SceneSetupComplete)
+        while (!_gameManager.SceneSetupComplete)
         {
             await Task.Delay(100);
         }
