@@ -25,54 +25,54 @@ public static class VectorUtils
 	}
 
 	public static Quaternion QuaternionLookRotation(Vector3 forward, Vector3 up) {
-		Vector3 vector = forward.Normalized();
-		Vector3 vector2 = up.Cross(vector).Normalized();
-		Vector3 vector3 = vector.Cross(vector2);
-		float m00 = vector2.X;
-		float m01 = vector2.Y;
-		float m02 = vector2.Z;
-		float m10 = vector3.X;
-		float m11 = vector3.Y;
-		float m12 = vector3.Z;
-		float m20 = vector.X;
-		float m21 = vector.Y;
-		float m22 = vector.Z;
+		Vector3 forwardAxis = forward.Normalized();
+		Vector3 rightAxis = up.Cross(forwardAxis).Normalized();
+		Vector3 upAxis = forwardAxis.Cross(rightAxis);
+		float m00 = rightAxis.X;
+		float m01 = rightAxis.Y;
+		float m02 = rightAxis.Z;
+		float m10 = upAxis.X;
+		float m11 = upAxis.Y;
+		float m12 = upAxis.Z;
+		float m20 = forwardAxis.X;
+		float m21 = forwardAxis.Y;
+		float m22 = forwardAxis.Z;
 
-		float num8 = (m00 + m11) + m22;
+		float trace = (m00 + m11) + m22;
 		Quaternion quaternion = new Quaternion();
-		if (num8 > 0f) {
-			float num = (float)System.Math.Sqrt(num8 + 1f);
-			quaternion.W = num * 0.5f;
-			num = 0.5f / num;
-			quaternion.X = (m12 - m21) * num;
-			quaternion.Y = (m20 - m02) * num;
-			quaternion.Z = (m01 - m10) * num;
+		if (trace > 0f) {
+			float rootW = (float)System.Math.Sqrt(trace + 1f);
+			quaternion.W = rootW * 0.5f;
+			rootW = 0.5f / rootW;
+			quaternion.X = (m12 - m21) * rootW;
+			quaternion.Y = (m20 - m02) * rootW;
+			quaternion.Z = (m01 - m10) * rootW;
 			return quaternion;
 		}
 		if ((m00 >= m11) && (m00 >= m22)) {
-			float num7 = (float)System.Math.Sqrt(((1f + m00) - m11) - m22);
-			float num4 = 0.5f / num7;
-			quaternion.X = 0.5f * num7;
-			quaternion.Y = (m01 + m10) * num4;
-			quaternion.Z = (m02 + m20) * num4;
-			quaternion.W = (m12 - m21) * num4;
+			float rootX = (float)System.Math.Sqrt(((1f + m00) - m11) - m22);
+			float scaleX = 0.5f / rootX;
+			quaternion.X = 0.5f * rootX;
+			quaternion.Y = (m01 + m10) * scaleX;
+			quaternion.Z = (m02 + m20) * scaleX;
+			quaternion.W = (m12 - m21) * scaleX;
 			return quaternion;
 		}
 		if (m11 > m22) {
-			float num6 = (float)System.Math.Sqrt(((1f + m11) - m00) - m22);
-			float num3 = 0.5f / num6;
-			quaternion.X = (m10 + m01) * num3;
-			quaternion.Y = 0.5f * num6;
-			quaternion.Z = (m21 + m12) * num3;
-			quaternion.W = (m20 - m02) * num3;
+			float rootY = (float)System.Math.Sqrt(((1f + m11) - m00) - m22);
+			float scaleY = 0.5f / rootY;
+			quaternion.X = (m10 + m01) * scaleY;
+			quaternion.Y = 0.5f * rootY;
+			quaternion.Z = (m21 + m12) * scaleY;
+			quaternion.W = (m20 - m02) * scaleY;
 			return quaternion;
 		}
-		float num5 = (float)System.Math.Sqrt(((1f + m22) - m00) - m11);
-		float num2 = 0.5f / num5;
-		quaternion.X = (m20 + m02) * num2;
-		quaternion.Y = (m21 + m12) * num2;
-		quaternion.Z = 0.5f * num5;
-		quaternion.W = (m01 - m10) * num2;
+		float rootZ = (float)System.Math.Sqrt(((1f + m22) - m00) - m11);
+		float scaleZ = 0.5f / rootZ;
+		quaternion.X = (m20 + m02) * scaleZ;
+		quaternion.Y = (m21 + m12) * scaleZ;
+		quaternion.Z = 0.5f * rootZ;
+		quaternion.W = (m01 - m10) * scaleZ;
 		return quaternion;
 	}
 
