@@ -16,8 +16,8 @@ public partial class MapBounds : Node3D
     private void CalculateBounds()
     {
         float aspect = (float)_windowProvider._screenSize.Y / _windowProvider._screenSize.X;
-        float w = MaxMapSize * aspect;
-        MapSize = new Vector2(MaxMapSize, -w);
+        float height = MaxMapSize * aspect;
+        MapSize = new Vector2(MaxMapSize, -height);
         MapOffset = MapSize * Vector2.One * -0.5f;
     }
 

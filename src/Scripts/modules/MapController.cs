@@ -139,9 +139,9 @@ public partial class MapController : Node3D
             (t) =>
             {
                 float et = Easing.EaseInOutCubic(t);
-                Vector2I ft = windowProvider.NormalizedToAbsolute(Vector2.One / 2f);
+                Vector2I endPos = windowProvider.NormalizedToAbsolute(Vector2.One / 2f);
                 _gameManager.SetFade(et);
-                windowProvider.SetPositionAbsolute((Vector2I)VectorUtils.Lerp(startPos, ft, et));
+                windowProvider.SetPositionAbsolute((Vector2I)VectorUtils.Lerp(startPos, endPos, et));
                 windowProvider.SetSize((int)(Mathf.Lerp(600, 300, et)));
             },
             () =>

@@ -35,9 +35,9 @@ public partial class RaceController : Node3D
 
     await AppManager.StartTransitionAsync(a =>
     {
-      var t2 = Easing.EaseInOutCubic(a);
-      windowProvider.SetPositionAbsolute((Vector2I)VectorUtils.Lerp(startPos, endPos, t2));
-      inputHandler.RelativePosition = VectorUtils.Lerp(startRelative, relativePos, t2);
+      var t = Easing.EaseInOutCubic(a);
+      windowProvider.SetPositionAbsolute((Vector2I)VectorUtils.Lerp(startPos, endPos, t));
+      inputHandler.RelativePosition = VectorUtils.Lerp(startRelative, relativePos, t);
       _gameManager.SetFade(Easing.EaseInOutSine(1-a));
     }, () => { }, duration: 1.5f);
     

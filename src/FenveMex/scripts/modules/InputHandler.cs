@@ -88,11 +88,11 @@ public partial class InputHandler : Node
             SetClampedPosition();
         }
 
-        if (@event is InputEventMouseButton ibe)
+        if (@event is InputEventMouseButton button)
         {
-            if (ibe.ButtonIndex != MouseButton.Left) return;
+            if (button.ButtonIndex != MouseButton.Left) return;
 
-            CurrentInputMode = ibe.Pressed ? WindowInputMode.Inspecting : WindowInputMode.Seeking;
+            CurrentInputMode = button.Pressed ? WindowInputMode.Inspecting : WindowInputMode.Seeking;
         }
     }
 

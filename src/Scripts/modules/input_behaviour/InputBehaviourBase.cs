@@ -24,18 +24,18 @@ public partial class InputBehaviourBase : Node
     }
 
     public virtual void OnExit(){
-        var _windowProvider = AppManager.GetModule<WindowProvider>();
+        var windowProvider = AppManager.GetModule<WindowProvider>();
         var gameManager = AppManager.GetModule<GameManager>();
         DisablePosition = true;
-        int startSize = _windowProvider.Size;
-		Vector2I endPos = _windowProvider.Position;
+        int startSize = windowProvider.Size;
+		Vector2I endPos = windowProvider.Position;
         AppManager.StartTransition((a) => {
 			float t = Easing.EaseInOutCubic(a);
             gameManager.SetFade(Easing.EaseInOutSine(a));
 			int desiredSize = (int)Mathf.Lerp(startSize, 50, t);
-			_windowProvider.SetSizeProperty(desiredSize);
-			_windowProvider.SetPositionAbsolute(endPos);
-			_windowProvider.SetSize(desiredSize);
+			windowProvider.SetSizeProperty(desiredSize);
+			windowProvider.SetPositionAbsolute(endPos);
+			windowProvider.SetSize(desiredSize);
 		}, () => {
             GetTree().Quit();
 		}, duration: 0.6f);
